@@ -243,15 +243,15 @@ namespace Brimeto.Empower.ModuleManagerService
         }
 
         /// <summary>
-        /// The host drives the level of a SCIO channel; modules whose pin on that channel is in input
-        /// mode and detects that edge are told.
+        /// The host drives the level of a SCIO channel that no module drives; modules whose pin on that
+        /// channel is in input mode and detects that edge are told.
         /// </summary>
         public void DriveHostLevel(int channel, bool level)
         {
             List<ScioPin> interrupted = new List<ScioPin>();
             lock (Sync)
             {
-                foreach (ScioPin pin in Pins.Values.Where(pin => pin.Configuration.Channel == channel))
+                foreach (ScioPin pin in Pins.Values.Where(pin => pin.Configuration.Channel == channel && pin.Mode != ScioPinType.Output))
                 {
                     bool edge = level ? (!pin.Level && pin.DetectRisingEdge) : (pin.Level && pin.DetectFallingEdge);
                     pin.Level = level;
