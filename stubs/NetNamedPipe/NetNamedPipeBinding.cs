@@ -7,12 +7,11 @@ using NetNamedPipeStub;
 namespace System.ServiceModel
 {
     /// <summary>
-    /// Security modes of the named-pipe binding; the stand-in applies no transport security in either.
+    /// Security modes of the named-pipe binding; the stand-in has only None: no transport security.
     /// </summary>
     public enum NetNamedPipeSecurityMode
     {
-        None,
-        Transport
+        None
     }
 
     /// <summary>
@@ -21,22 +20,16 @@ namespace System.ServiceModel
     public class NetNamedPipeBinding : Binding
     {
         /// <summary>
-        /// Security mode given at construction.
-        /// </summary>
-        public NetNamedPipeSecurityMode SecurityMode { get; }
-
-        /// <summary>
         /// When true, the channels of this binding wait at their address for a caller when opened,
         /// instead of connecting to the side that waits there. The service's side sets it.
         /// </summary>
         public bool AcceptCallers { get; set; }
 
         /// <summary>
-        /// Named-pipe binding with the given security mode.
+        /// Named-pipe binding; the stand-in applies no security whatever the mode.
         /// </summary>
         public NetNamedPipeBinding(NetNamedPipeSecurityMode securityMode)
         {
-            SecurityMode = securityMode;
         }
 
         /// <summary>
