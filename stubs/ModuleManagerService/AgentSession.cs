@@ -21,10 +21,8 @@ namespace Brimeto.Empower.ModuleManagerService
         internal ScioPinType Mode = ScioPinType.HiZ;
         internal bool Level;
         internal bool PpsEnabled;
-        internal string InterruptEvent;
         internal bool DetectRisingEdge;
         internal bool DetectFallingEdge;
-        internal bool PullUp;
         internal bool MaintainConfigWhenOff;
     }
 
@@ -222,10 +220,8 @@ namespace Brimeto.Empower.ModuleManagerService
             return WithPin(moduleToken, acquisitionHandle, pin =>
             {
                 pin.Mode = ScioPinType.Input;
-                pin.InterruptEvent = interruptEvent;
                 pin.DetectRisingEdge = detectRisingEdge;
                 pin.DetectFallingEdge = detectFallingEdge;
-                pin.PullUp = pullUp;
                 return true;
             });
         }
