@@ -202,10 +202,12 @@ namespace Brimeto.Empower.Agent
                 // Get module bay index from module id
                 IModuleStatus moduleStatus;
                 success = ModManAgent.GetModuleDetails(ModuleToken, out moduleStatus);
-                // If the service returns false with a null status, the dereference throws inside
-                // this try. That is then handled like a transport failure: the proxy is closed and
-                // the caller sees "unavailable".
-                moduleBayIndex = moduleStatus.ModuleBayIndex;
+                // The service returns false with a null status for a module it does not know; the
+                // bay index then stays 0.
+                if (moduleStatus != null)
+                {
+                    moduleBayIndex = moduleStatus.ModuleBayIndex;
+                }
             }
             catch (Exception)
             {
@@ -481,7 +483,7 @@ namespace Brimeto.Empower.Agent
             // UI work.
             if ((PoweringOff != null) && (moduleToken == ModuleToken))
             {
-                PoweringOff(this, new EventArgs());
+                PoweringOff?.Invoke(this, new EventArgs());
             }
         }
 
@@ -494,7 +496,7 @@ namespace Brimeto.Empower.Agent
         {
             if ((PoweredOn != null) && (moduleToken == ModuleToken))
             {
-                PoweredOn(this, new EventArgs());
+                PoweredOn?.Invoke(this, new EventArgs());
             }
         }
 
@@ -507,7 +509,7 @@ namespace Brimeto.Empower.Agent
         {
             if ((ModuleDetached != null) && (moduleToken == ModuleToken))
             {
-                ModuleDetached(this, new EventArgs());
+                ModuleDetached?.Invoke(this, new EventArgs());
             }
         }
 
@@ -523,7 +525,7 @@ namespace Brimeto.Empower.Agent
             if ((StateChanging != null) && (moduleToken == ModuleToken))
             {
                 // The states are passed through as received; no check is made that they differ.
-                StateChanging(this, new ModuleBayStateChangingEventArgs(currentState, pendingState));
+                StateChanging?.Invoke(this, new ModuleBayStateChangingEventArgs(currentState, pendingState));
             }
         }
 
@@ -538,7 +540,7 @@ namespace Brimeto.Empower.Agent
         {
             if ((StateChanged != null) && (moduleToken == ModuleToken))
             {
-                StateChanged(this, new ModuleBayStateChangedEventArgs(previousState, currentState));
+                StateChanged?.Invoke(this, new ModuleBayStateChangedEventArgs(previousState, currentState));
             }
         }
 
@@ -552,7 +554,7 @@ namespace Brimeto.Empower.Agent
         {
             if ((ScioConfigurationRegistered != null) && (moduleToken == ModuleToken))
             {
-                ScioConfigurationRegistered(this, new ScioConfigurationChangeEventArgs(configuration));
+                ScioConfigurationRegistered?.Invoke(this, new ScioConfigurationChangeEventArgs(configuration));
             }
         }
 
@@ -566,7 +568,7 @@ namespace Brimeto.Empower.Agent
         {
             if ((ScioConfigurationDeregistered != null) && (moduleToken == ModuleToken))
             {
-                ScioConfigurationDeregistered(this, new ScioConfigurationChangeEventArgs(configuration));
+                ScioConfigurationDeregistered?.Invoke(this, new ScioConfigurationChangeEventArgs(configuration));
             }
         }
 
@@ -581,7 +583,7 @@ namespace Brimeto.Empower.Agent
         {
             if ((ScioStateChanged != null) && (moduleToken == ModuleToken))
             {
-                ScioStateChanged(this, new ScioStateChangedEventArgs(channel, level));
+                ScioStateChanged?.Invoke(this, new ScioStateChangedEventArgs(channel, level));
             }
         }
 
@@ -604,7 +606,8 @@ namespace Brimeto.Empower.Agent
                 EndpointAddress moduleManagerAddress = new EndpointAddress("net.pipe://localhost/brimeto/modman/agent");
 
                 // Setup the channel factory (duplex channel)
-                ModManAgent = new DuplexChannelFactory<IModManAgentContract>(new InstanceContext(this), moduleManagerBinding, moduleManagerAddress).CreateChannel();
+                ModManAgentFactory = new DuplexChannelFactory<IModManAgentContract>(new InstanceContext(this), moduleManagerBinding, moduleManagerAddress);
+                ModManAgent = ModManAgentFactory.CreateChannel();
                 success = true;
             }
             catch (Exception)
@@ -640,10 +643,12 @@ namespace Brimeto.Empower.Agent
                 try
                 {
                     ((IClientChannel)ModManAgent).Close();
+                    ModManAgentFactory.Close();
                 }
                 catch (Exception)
                 {
                     ((IClientChannel)ModManAgent).Abort();
+                    ModManAgentFactory.Abort();
                 }
                 ((IDisposable)ModManAgent).Dispose();
                 // A null proxy is the marker every public method checks to decide that the adapter
@@ -664,6 +669,8 @@ namespace Brimeto.Empower.Agent
         private bool IsConnected;
 
         private IModManAgentContract ModManAgent;
+
+        private DuplexChannelFactory<IModManAgentContract> ModManAgentFactory;
 
     }
 }

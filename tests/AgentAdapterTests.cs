@@ -112,6 +112,11 @@ namespace Brimeto.Empower.Agent.Tests
             Assert.Equal(3u, status.ModuleBayIndex);
             Assert.True(Adapter.GetModuleBayIndex(out uint bay));
             Assert.Equal(3u, bay);
+            using (AgentAdapter unknown = new AgentAdapter(99))
+            {
+                Assert.False(unknown.GetModuleBayIndex(out uint noBay));
+                Assert.False(unknown.GetModuleStatus(out IModuleStatus noStatus));
+            }
         }
 
         [Fact]
