@@ -383,7 +383,7 @@ namespace Brimeto.Empower.Agent
                 int scioChannel = ModManAgent.ScioAcquireChannel(ModuleToken, config);
                 // -1 means the service assigned no channel. The method then returns null rather
                 // than throwing, so callers must check the result.
-                if (scioChannel != -1)
+                if (scioChannel != AgentAdapterAuxiliary.ScioAcquisitionFailure)
                 {
                     // The pin is built on this adapter's proxy as it is at this moment, so it
                     // relies on this adapter not having been disposed.
@@ -603,7 +603,7 @@ namespace Brimeto.Empower.Agent
                 NetNamedPipeBinding moduleManagerBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
                 // The service must listen on this exact address for callbacks and calls to reach
                 // it.
-                EndpointAddress moduleManagerAddress = new EndpointAddress("net.pipe://localhost/brimeto/modman/agent");
+                EndpointAddress moduleManagerAddress = new EndpointAddress(AgentAdapterAuxiliary.ServerAddress);
 
                 // Setup the channel factory (duplex channel)
                 ModManAgentFactory = new DuplexChannelFactory<IModManAgentContract>(new InstanceContext(this), moduleManagerBinding, moduleManagerAddress);
