@@ -627,11 +627,9 @@ namespace Brimeto.Empower.Agent
 
         private bool Disconnect()
         {
-            // Always true; cleanup failures are absorbed inside CleanupChannels.
-            bool success = true;
-
             CleanupChannels();
-            return success;
+            // Always true; cleanup failures are absorbed inside CleanupChannels.
+            return true;
         }
 
         private void CleanupChannels()
