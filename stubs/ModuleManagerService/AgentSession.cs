@@ -245,9 +245,9 @@ namespace Brimeto.Empower.ModuleManagerService
             });
         }
 
-        public bool ScioSetPpsEnable(int moduleToekn, int acquisitionHandle, bool enable)
+        public bool ScioSetPpsEnable(int moduleToken, int acquisitionHandle, bool enable)
         {
-            return WithPin(moduleToekn, acquisitionHandle, pin =>
+            return WithPin(moduleToken, acquisitionHandle, pin =>
             {
                 if (pin.Mode != ScioPinType.Output)
                 {
